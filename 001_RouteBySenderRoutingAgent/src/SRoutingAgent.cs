@@ -144,11 +144,12 @@ namespace RouteBySenderRoutingAgent
                             // for the corresponding Send Connector to route with
                             for (int n = 0; n < EmailDomains.Length; n++)
                             {
-                                // This is a suffix match, so "example.com" also matches
-                                // "mail.example.com" and "badexample.com"; the first listed entry
-                                // that yields a non-empty routing domain wins.
+                                // The domain itself and its subdomains match, so "example.com" also
+                                // matches "mail.example.com" but not "badexample.com"; the first listed
+                                // entry that yields a non-empty routing domain wins.
                                 if ((!string.IsNullOrEmpty(EmailDomains[n])) &&
-                                    (sDomainFrom.EndsWith(EmailDomains[n], StringComparison.OrdinalIgnoreCase)))
+                                    (sDomainFrom.Equals(EmailDomains[n], StringComparison.OrdinalIgnoreCase) ||
+                                     sDomainFrom.EndsWith("." + EmailDomains[n], StringComparison.OrdinalIgnoreCase)))
                                 {
                                     RoutingDomain = GetRoutingDomain(SendConnectorsForDomainsAddressSpace[n]);
                                     if (!string.IsNullOrEmpty(RoutingDomain)) break;
@@ -161,14 +162,15 @@ namespace RouteBySenderRoutingAgent
                         {
                             // no domains were found; 
                             // AND let's try with groupsDN
-                            string[] SDG_DNs = ReadRegArr("groupsDN");
-                            // These keys use different capitalization than the domain keys;
-                            // registry value names are not case-sensitive, so both forms are read.
-                            string[] SendConnectorsForGroupsAddressSpace = ReadRegArr("sendConnectorsForGroupsAddressSpace");
+                            string[] SDG_DNs = ReadRegArr("GroupsDN");
+                            string[] SendConnectorsForGroupsAddressSpace = ReadRegArr("SendConnectorsForGroupsAddressSpace");
                             if ((SDG_DNs != null) && (SendConnectorsForGroupsAddressSpace != null) &&
                                 (SDG_DNs.Length == SendConnectorsForGroupsAddressSpace.Length))
                             {
-                                int nSDG = MemberOfGroupsAddr(sFrom, SDG_DNs);
+                                int nSDG = -1;
+                                // A directory that can't be bound counts as no match.
+                                try { nSDG = MemberOfGroupsAddr(sFrom, SDG_DNs); }
+                                catch { }
                                 // MemberOfGroupsAddr returns -1 on no match, and this range check
                                 // keeps the index within the parallel array.
                                 if ((nSDG > -1) && (nSDG < SDG_DNs.Length))
@@ -197,7 +199,6 @@ namespace RouteBySenderRoutingAgent
                                     }
                                     if (!bSkip)
                                     { // all is fine, let's handle it
-                                        wereOverridden = true; // so, at least one recp has been overridden
                                         try
                                         {
                                             // A fresh RoutingDomain is built per recipient; if the
@@ -205,6 +206,7 @@ namespace RouteBySenderRoutingAgent
                                             // that recipient keeps its normal route.
                                             RoutingDomain RtDm = new RoutingDomain(RoutingDomain);
                                             recp.SetRoutingOverride(RtDm);
+                                            wereOverridden = true; // so, at least one recp has been overridden
                                         }
                                         catch { }
                                     }
@@ -322,7 +324,7 @@ namespace RouteBySenderRoutingAgent
                         domain.Filter = "(proxyAddresses=*smtp:" + EscapeLdapFilterValue(email) + ")";
                         SearchResult result = null;
                         // A search error is treated the same as no user being found; errors from
-                        // the rootdse bind are not caught here.
+                        // the rootdse bind are caught where this method is called.
                         try { result = domain.FindOne(); }
                         catch { }
                         if (result != null)

@@ -58,10 +58,11 @@ namespace WindowsApplication1
                 int i, n = listViewDomainsInExchange.Items.Count;
                 for (i = 0; i < n; i++)
                 {
-                    // ListViewItem.ToString carries only the item text, so only the domain name is
-                    // compared, ignoring case. A change in the Type column alone leaves the list
-                    // counted as up to date.
-                    if (string.Compare(listViewDomainsInExchange.Items[i].ToString(), listViewDomainsInRBS.Items[i].ToString(), true) != 0)
+                    // ListViewItem.ToString carries only the item text, so the Type column is
+                    // compared as well, both ignoring case. A change in the Type column alone counts
+                    // the list as outdated.
+                    if ((string.Compare(listViewDomainsInExchange.Items[i].ToString(), listViewDomainsInRBS.Items[i].ToString(), true) != 0) ||
+                        (string.Compare(listViewDomainsInExchange.Items[i].SubItems[1].Text, listViewDomainsInRBS.Items[i].SubItems[1].Text, true) != 0))
                     {
                         IsUpToDate = false;
                         break;
@@ -181,9 +182,9 @@ namespace WindowsApplication1
             string sValue = Program.ReadReg("DomainTypes");
             if (!string.IsNullOrEmpty(sValue))
             {
-                // On Windows NewLine is "\r\n", so the separator is "\n". The Trim below removes
-                // any leftover "\r".
-                string[] sDomainTypes = sValue.Split(Environment.NewLine.Substring(1, 1).ToCharArray());
+                // The separator is "\n", the last character of NewLine on every platform. The Trim
+                // below removes any leftover "\r".
+                string[] sDomainTypes = sValue.Split("\n".ToCharArray());
                 for (int i = 0; i <= sDomainTypes.GetUpperBound(0); i++)
                 {
                     string sDomainType = sDomainTypes[i].Trim();
@@ -286,7 +287,7 @@ namespace WindowsApplication1
                             string s = sDomainName + " (" + sDomainType + ")";
                             if (sValue.Length > 0)
                             {
-                                sValue = sValue + Environment.NewLine.Substring(1, 1);
+                                sValue = sValue + "\n";
                             }
                             sValue = sValue + s;
                         }
@@ -295,7 +296,7 @@ namespace WindowsApplication1
                 // The lines are joined with "\n" and split again to hand WriteReg an array. With
                 // no usable domains sValue is empty, and the split yields one empty element rather
                 // than an empty array.
-                string[] sDomainTypes = sValue.Split(Environment.NewLine.Substring(1, 1).ToCharArray());
+                string[] sDomainTypes = sValue.Split("\n".ToCharArray());
                 Program.WriteReg("DomainTypes", sDomainTypes);
                 command = null;
             }
