@@ -9,8 +9,7 @@ namespace System.Management.Automation
 {
     public class PSSnapInInfo
     {
-        internal PSSnapInInfo(string name) { Name = name; }
-        public string Name { get; private set; }
+        internal PSSnapInInfo() { }
     }
 
     public class PSSnapInException : Exception
@@ -45,7 +44,7 @@ namespace System.Management.Automation.Runspaces
             {
                 throw new PSSnapInException("The snap-in " + name + " is not installed: " + AcceptedDomainCollection.sSetting + " is not set.");
             }
-            PSSnapInInfo info = new PSSnapInInfo(name);
+            PSSnapInInfo info = new PSSnapInInfo();
             SnapIns.Add(info);
             return info;
         }
@@ -67,7 +66,7 @@ namespace System.Management.Automation.Runspaces
     public class Command
     {
         public Command(string command) { CommandText = command; }
-        public string CommandText { get; private set; }
+        internal string CommandText { get; private set; }
     }
 
     public class CommandCollection : Collection<Command>
