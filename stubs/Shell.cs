@@ -33,7 +33,7 @@ namespace System.Management.Automation.Runspaces
 {
     public class RunspaceConfiguration
     {
-        internal readonly List<PSSnapInInfo> SnapIns = new List<PSSnapInInfo>();
+        internal bool bSnapInLoaded;
 
         public static RunspaceConfiguration Create() { return new RunspaceConfiguration(); }
 
@@ -44,9 +44,8 @@ namespace System.Management.Automation.Runspaces
             {
                 throw new PSSnapInException("The snap-in " + name + " is not installed: " + AcceptedDomainCollection.sSetting + " is not set.");
             }
-            PSSnapInInfo info = new PSSnapInInfo();
-            SnapIns.Add(info);
-            return info;
+            bSnapInLoaded = true;
+            return new PSSnapInInfo();
         }
     }
 
@@ -88,7 +87,7 @@ namespace System.Management.Automation.Runspaces
             Collection<PSObject> results = new Collection<PSObject>();
             foreach (Command command in Commands)
             {
-                if ((config.SnapIns.Count == 0) || !command.CommandText.Equals("Get-AcceptedDomain", StringComparison.OrdinalIgnoreCase))
+                if (!config.bSnapInLoaded || !command.CommandText.Equals("Get-AcceptedDomain", StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("The term '" + command.CommandText + "' is not recognized as a command.");
                 }

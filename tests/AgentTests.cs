@@ -22,6 +22,15 @@ namespace Tests
         }
 
         /// <summary>
+        /// Routes example.com and its subdomains through one connector address space.
+        /// </summary>
+        private static void Configure(string sAddressSpace, params object[] namesAndValues)
+        {
+            Setup.Registry(new object[] { "EmailDomains", new[] { "example.com" }, "SendConnectorsForDomainsAddressSpace", new[] { sAddressSpace } }
+                .Concat(namesAndValues).ToArray());
+        }
+
+        /// <summary>
         /// The example's output: a "recipient -> override" line each, then the subject.
         /// </summary>
         private static string[] Route(string sSender, string sRecipients, params string[] sHeaders)
@@ -67,29 +76,27 @@ namespace Tests
         [InlineData("relay.example.net")]
         public void ConnectorAddressFormsGiveTheRoutingDomain(string sAddressSpace)
         {
-            Setup.Registry("EmailDomains", new[] { "example.com" }, "SendConnectorsForDomainsAddressSpace", new[] { sAddressSpace });
+            Configure(sAddressSpace);
             Assert.Equal(Routed, Route("joe@example.com", "a@x.net"));
         }
 
         [Fact]
         public void RefusedRoutingDomainOverridesNothingAndLeavesTheSubject()
         {
-            Setup.Registry("EmailDomains", new[] { "example.com" }, "SendConnectorsForDomainsAddressSpace", new[] { "SMTP:*.example.net;1" });
+            Configure("SMTP:*.example.net;1");
             Assert.Equal(NotRouted, Route("joe@example.com", "a@x.net"));
         }
 
         [Fact]
         public void PrioritizedXChooseFromDecidesInsteadOfTheEnvelopeSender()
         {
-            Setup.Registry("EmailDomains", new[] { "example.com" }, "SendConnectorsForDomainsAddressSpace", new[] { sDomainRoute },
-                "ChooseFromIsPrioritized", "True");
+            Configure(sDomainRoute, "ChooseFromIsPrioritized", "True");
             Assert.Equal(Routed, Route("joe@unlisted.net", "a@x.net", "X-ChooseFrom: \"Boss\" <boss@example.com>"));
             Assert.Equal(Routed, Route("joe@unlisted.net", "a@x.net", "x-choosefrom: <boss@example.com>"));
             Assert.Equal(NotRouted, Route("joe@example.com", "a@x.net", "X-ChooseFrom: <boss@unlisted.net>"));
             Assert.Equal(Routed, Route("joe@example.com", "a@x.net"));
 
-            Setup.Registry("EmailDomains", new[] { "example.com" }, "SendConnectorsForDomainsAddressSpace", new[] { sDomainRoute },
-                "ChooseFromIsPrioritized", "False");
+            Configure(sDomainRoute, "ChooseFromIsPrioritized", "False");
             Assert.Equal(NotRouted, Route("joe@unlisted.net", "a@x.net", "X-ChooseFrom: <boss@example.com>"));
         }
 
@@ -102,8 +109,7 @@ namespace Tests
                 Route("joe@example.com", "a@corp.example,b@relay.example,c@partner.example,d@x.net"));
             Assert.Equal(new[] { "a@corp.example -> (none)", "Subject: Hello" }, Route("joe@example.com", "a@corp.example"));
 
-            Setup.Registry("EmailDomains", new[] { "example.com" }, "SendConnectorsForDomainsAddressSpace", new[] { sDomainRoute },
-                "HandleInternal", "True");
+            Configure(sDomainRoute, "HandleInternal", "True");
             Assert.Equal(new[] { "a@corp.example -> relay.example.net", "Subject: [RouteBySender DEMO] Hello" },
                 Route("joe@example.com", "a@corp.example"));
         }
