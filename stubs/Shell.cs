@@ -59,6 +59,7 @@ namespace System.Management.Automation.Runspaces
         private readonly RunspaceConfiguration config;
         internal Runspace(RunspaceConfiguration config) { this.config = config; }
         public void Open() { }
+        public void Close() { }
         public Pipeline CreatePipeline() { return new Pipeline(config); }
     }
 

@@ -75,17 +75,25 @@ namespace Tests
         }
 
         [Fact]
-        public void SnapInThatCannotBeLoadedShowsTheErrorAndAnEmptyServerList()
+        public void SnapInThatCannotBeLoadedShowsTheErrorAnEmptyServerListAndAnUpdateThatSavesNothing()
         {
             Setup.File("STUB_ACCEPTED_DOMAINS", null);
+            Setup.Registry("DomainTypes", new[] { "example.com (Authoritative)" });
             var forms = new List<string>();
             Setup.RunProgram(form =>
             {
                 forms.Add(form.GetType().Name);
-                if (form is Form11) Assert.Empty(Rows(form, "listViewDomainsInExchange"));
-                form.Close();
+                if (form is Form11)
+                {
+                    Assert.Empty(Rows(form, "listViewDomainsInExchange"));
+                    Setup.Find<Button>(form, "btnUpdate").PerformClick();
+                    Assert.Equal(new[] { "example.com (Authoritative)" }, Setup.ReadRegistry("DomainTypes"));
+                    AssertUpToDate(form, false);
+                }
+                if ((form is Form11) || (form is Form10)) form.Close();
+                else form.DialogResult = DialogResult.Yes;
             });
-            Assert.Equal(new[] { "MessageBoxForm", "Form11", "Form10" }, forms);
+            Assert.Equal(new[] { "MessageBoxForm", "Form11", "MessageBoxForm", "MessageBoxForm", "Form10" }, forms);
         }
 
         [Fact]

@@ -390,6 +390,7 @@ namespace RouteBySenderRoutingAgent
                 if (sk1 != null)
                 { // read
                     s = (string[])sk1.GetValue(KeyName);
+                    sk1.Close();
                     // If the value is missing, s is null, and the resulting exception is caught,
                     // so the method returns null.
                     if ((s.Length == 1) && (string.IsNullOrEmpty(s[0]))) s = null;
@@ -417,6 +418,7 @@ namespace RouteBySenderRoutingAgent
             { // read
                 try { b = Convert.ToBoolean(sk1.GetValue(KeyName)); }
                 catch { }
+                sk1.Close();
             }
             return b;
         }

@@ -345,6 +345,7 @@ namespace WindowsApplication1
                 if (sk != null)
                 {
                     rg = (string[])sk.GetValue(KeyName);
+                    sk.Close();
                 }
             }
             catch { }

@@ -155,6 +155,7 @@ namespace WindowsApplication1
                     }
                     command = null;
                 }
+                rs.Close();
                 listViewDomainsInExchange.EndUpdate();
                 listViewDomainsInExchange.ResumeLayout();
                 // The first row is selected and focused only when the query returned at least one
@@ -168,6 +169,8 @@ namespace WindowsApplication1
             }
             catch (Exception e)
             {
+                listViewDomainsInExchange.EndUpdate();
+                listViewDomainsInExchange.ResumeLayout();
                 MessageBox.Show("Cannot retrieve the list of accepted domains." + "\n" + "\n" + e.ToString(), Program.sAppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -214,15 +217,24 @@ namespace WindowsApplication1
         }
         /// <summary>
         /// Nothing is written until the administrator confirms. RefreshAll then queries the server
-        /// and reads the registry again, so the labels show whether the write took effect.
+        /// and reads the registry again, so the labels show whether the write took effect. When the
+        /// snap-in can't be loaded or the query fails, an error box is shown and the saved list is
+        /// left as it was.
         /// </summary>
         private void btnUpdate_Click(object sender, EventArgs e)
         {
             DialogResult diag = MessageBox.Show("Are you sure you want to update the list of Authoriative Domains operated by RouteBySender?", Program.sAppName + " setup", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (diag == DialogResult.Yes)
             {
-                writeExDomainTypesToRegistry();
-                RefreshAll();
+                try
+                {
+                    writeExDomainTypesToRegistry();
+                    RefreshAll();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Cannot update the list of accepted domains." + "\n" + "\n" + ex.ToString(), Program.sAppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
         /// <summary>
@@ -300,6 +312,7 @@ namespace WindowsApplication1
                 Program.WriteReg("DomainTypes", sDomainTypes);
                 command = null;
             }
+            rs.Close();
         }
         private void ToolStripStatusLabel3_Click(object sender, EventArgs e)
         {
