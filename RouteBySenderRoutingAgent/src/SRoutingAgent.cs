@@ -307,31 +307,30 @@ namespace RouteBySenderRoutingAgent
         static int MemberOfGroupsAddr(string email, string[] sDGDNs)
         {
             int n = -1;
-            using (var dse0 = new DirectoryEntry("GC://rootdse"))
+            using (var dse = new DirectoryEntry("GC://rootdse"))
             {
-                var dse = dse0;
                 // The search is bound to a specific global catalog host so that the forest-wide
                 // proxyAddresses lookup goes to a single server.
                 string sDCHost = dse.Invoke("GET", new object[] { "dnshostname" }).ToString();
                 string sDC = "GC://" + sDCHost;
                 using (var de = new DirectoryEntry(sDC))
                 {
-                    using (var domain = new DirectorySearcher(de))
+                    using (var searcher = new DirectorySearcher(de))
                     {
                         // The filter matches both "SMTP:" and "smtp:" entries, with or without a
                         // prefix, because of the leading wildcard and case-insensitive matching.
                         // Escaping stops characters in the address from changing the filter.
-                        domain.Filter = "(proxyAddresses=*smtp:" + EscapeLdapFilterValue(email) + ")";
+                        searcher.Filter = "(proxyAddresses=*smtp:" + EscapeLdapFilterValue(email) + ")";
                         SearchResult result = null;
                         // A search error is treated the same as no user being found; errors from
                         // the rootdse bind are caught where this method is called.
-                        try { result = domain.FindOne(); }
+                        try { result = searcher.FindOne(); }
                         catch { }
                         if (result != null)
                         {
-                            using (DirectoryEntry udsc = result.GetDirectoryEntry())
+                            using (DirectoryEntry user = result.GetDirectoryEntry())
                             {
-                                foreach (string sDGDN in udsc.Properties["MemberOf"])
+                                foreach (string sDGDN in user.Properties["MemberOf"])
                                 {
                                     for (int i = 0; i < sDGDNs.Length; i++)
                                     {
