@@ -39,11 +39,11 @@ namespace WindowsApplication1
             string[] sGroupsDN = ReadRegArr("GroupsDN");
             string[] sGroupsType = ReadRegArr("GroupsType");
             // This array takes part only in the length check. Its contents are not passed on.
-            string[] sGroupsNTGroupDomain = ReadRegArr("SendConnectorsForGroupsAddressSpace");
+            string[] sSendConnectorsForGroupsAddressSpace = ReadRegArr("SendConnectorsForGroupsAddressSpace");
             string[] sGroupsFilter = ReadRegArr("GroupsFilter");
-            if ((sGroupsDN != null) && (sGroupsType != null) && (sGroupsNTGroupDomain != null) && (sGroupsFilter != null))
+            if ((sGroupsDN != null) && (sGroupsType != null) && (sSendConnectorsForGroupsAddressSpace != null) && (sGroupsFilter != null))
             {
-                if ((sGroupsDN.Length == sGroupsNTGroupDomain.Length) && (sGroupsType.Length == sGroupsNTGroupDomain.Length) && (sGroupsFilter.Length == sGroupsNTGroupDomain.Length))
+                if ((sGroupsDN.Length == sSendConnectorsForGroupsAddressSpace.Length) && (sGroupsType.Length == sSendConnectorsForGroupsAddressSpace.Length) && (sGroupsFilter.Length == sSendConnectorsForGroupsAddressSpace.Length))
                 {
                     int idx = MemberOfGroupsAddr(sTestEmailAddr, sGroupsDN, sGroupsType, sGroupsFilter);
                     textBox2.Text = idx.ToString();
@@ -78,7 +78,7 @@ namespace WindowsApplication1
         /// group, or no entry matches. Exceptions from single lookups are swallowed and count as no
         /// match.
         /// </summary>
-        private static int MemberOfGroupsAddr(string email, string[] sDGDNs, string[] sDGType, string[] sDGFilter1)
+        private static int MemberOfGroupsAddr(string email, string[] sDGDNs, string[] sDGType, string[] sDGFilter)
         {
             Int32 nMatchingIdx = -1;
             string sDomainController = null;
@@ -149,14 +149,14 @@ namespace WindowsApplication1
                                                         // group looked up by its DN.
                                                         if (sDGType[i] == "Dynamic Distribution Group")
                                                         {
-                                                            if (!string.IsNullOrEmpty((sDGFilter1[i])))
+                                                            if (!string.IsNullOrEmpty(sDGFilter[i]))
                                                             {
                                                                 // The stored filter is a complete LDAP filter and is
                                                                 // used as it stands. It replaces the address filter
                                                                 // on the shared searcher. The sender counts as a
                                                                 // member when its DN appears among the results,
                                                                 // ignoring case.
-                                                                ADS_Searcher.Filter = sDGFilter1[i];
+                                                                ADS_Searcher.Filter = sDGFilter[i];
                                                                 System.DirectoryServices.SearchResultCollection rs = null;
                                                                 int c = 0;
                                                                 try
@@ -173,13 +173,13 @@ namespace WindowsApplication1
                                                                         {
                                                                             if (null != recipient)
                                                                             {
-                                                                                string sDN_2 = "";
+                                                                                string sRecipientDN = "";
                                                                                 try
                                                                                 {
-                                                                                    sDN_2 = recipient.Properties["distinguishedName"].Value.ToString();
+                                                                                    sRecipientDN = recipient.Properties["distinguishedName"].Value.ToString();
                                                                                 }
                                                                                 catch { }
-                                                                                if (string.Compare(sDN_2, sDN, true) == 0)
+                                                                                if (string.Compare(sRecipientDN, sDN, true) == 0)
                                                                                 {
                                                                                     nMatchingIdx = i;
                                                                                 }
@@ -239,24 +239,24 @@ namespace WindowsApplication1
                                             // member of each configured entry.
                                             if (ct == "group")
                                             {
-                                                using (GroupPrincipal group1 = GroupPrincipal.FindByIdentity(ctx, IdentityType.DistinguishedName, sDN))
+                                                using (GroupPrincipal senderGroup = GroupPrincipal.FindByIdentity(ctx, IdentityType.DistinguishedName, sDN))
                                                 {
-                                                    if (group1 != null)
+                                                    if (senderGroup != null)
                                                     {
                                                         for (Int32 i = 0; i < sDGDNs.Length; i++)
                                                         {
                                                             // Unlike in the user branch, every entry here,
                                                             // dynamic or not, must first resolve as a group by
                                                             // its DN, or it is skipped.
-                                                            using (GroupPrincipal group2 = GroupPrincipal.FindByIdentity(ctx, IdentityType.DistinguishedName, sDGDNs[i]))
+                                                            using (GroupPrincipal group = GroupPrincipal.FindByIdentity(ctx, IdentityType.DistinguishedName, sDGDNs[i]))
                                                             {
-                                                                if (null != group2)
+                                                                if (null != group)
                                                                 {
                                                                     if (sDGType[i] == "Dynamic Distribution Group")
                                                                     {
-                                                                        if (!string.IsNullOrEmpty((sDGFilter1[i])))
+                                                                        if (!string.IsNullOrEmpty(sDGFilter[i]))
                                                                         {
-                                                                            ADS_Searcher.Filter = sDGFilter1[i];
+                                                                            ADS_Searcher.Filter = sDGFilter[i];
                                                                             System.DirectoryServices.SearchResultCollection rs = null;
                                                                             int c = 0;
                                                                             try
@@ -273,13 +273,13 @@ namespace WindowsApplication1
                                                                                     {
                                                                                         if (null != recipient)
                                                                                         {
-                                                                                            string sDN_2 = "";
+                                                                                            string sRecipientDN = "";
                                                                                             try
                                                                                             {
-                                                                                                sDN_2 = recipient.Properties["distinguishedName"].Value.ToString();
+                                                                                                sRecipientDN = recipient.Properties["distinguishedName"].Value.ToString();
                                                                                             }
                                                                                             catch { }
-                                                                                            if (string.Compare(sDN_2, sDN, true) == 0)
+                                                                                            if (string.Compare(sRecipientDN, sDN, true) == 0)
                                                                                             {
                                                                                                 nMatchingIdx = i;
                                                                                             }
@@ -303,7 +303,7 @@ namespace WindowsApplication1
                                                                         bool bRes = false;
                                                                         try
                                                                         {
-                                                                            bRes = group1.IsMemberOf(group2);
+                                                                            bRes = senderGroup.IsMemberOf(group);
                                                                         }
                                                                         catch { }
                                                                         if (bRes)
