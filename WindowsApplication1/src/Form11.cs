@@ -144,8 +144,7 @@ namespace WindowsApplication1
                                         oPropertyValue = result.Properties["DomainType"].Value;
                                     }
                                     catch { }
-                                    sDomainName = oPropertyValue.ToString();
-                                    LVItem.SubItems.Add(sDomainName);
+                                    LVItem.SubItems.Add(oPropertyValue.ToString());
                                     listViewDomainsInExchange.Items.Add(LVItem);
                                     LVItem = null;
                                 }
